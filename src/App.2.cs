@@ -65,8 +65,8 @@ public class Bestand {
 
   public Warnung Stufe(string seit, DateTime heute) {
     var t = Ausgabe.Tage(seit, heute);
-    // With GelbAb 7 and RotAb 14, days 0 to 6 are green, 7 to 13 yellow, and 14 or more red.
-    return !t.HasValue ? Warnung.Unbekannt : t >= RotAb ? Warnung.Rot : t >= GelbAb ? Warnung.Gelb : Warnung.Gruen;
+    // With GelbAb 7 and RotAb 14, days 0 to 6 are normal, 7 to 13 yellow, and 14 or more red.
+    return !t.HasValue ? Warnung.Unbekannt : t >= RotAb ? Warnung.Rot : t >= GelbAb ? Warnung.Gelb : Warnung.Normal;
   }
   public void Pruefen() {
     if (Gruppen.Any(g => string.IsNullOrWhiteSpace(g.Name) || !Gruppe.IdGueltig(g.Id))

@@ -222,7 +222,7 @@ public sealed class Schrank : Control
     {
         var sicherung = g.Save();
         g.TranslateTransform(a.X + 52, a.Y);
-        int c = a.Keys.Length, unterwegs = a.Keys.Count(s => s.Unterwegs()), frei = c - unterwegs;
+        int c = a.Keys.Length, ausgegeben = a.Keys.Count(s => s.Unterwegs()), frei = c - ausgegeben;
         // The keyboard selection is shown only while the control has focus, but hover is always
         // shown.
         bool aktiv = (hover >= 0 && haken[hover] == a) || (Focused && wahl >= 0 && haken[wahl] == a);
