@@ -19,9 +19,9 @@ public class BerichtTests {
 
     [Fact]
     public void ListenAlsPdf() {
-        var b = new Speicher(Daten.Beispiel).Laden();
-        var alle = b.Kaesten.SelectMany(k => k.Schluessel, Tuple.Create).ToList();
         var ordner = Daten.Kopie();
+        var b = new Speicher(ordner).Laden();
+        var alle = b.Kaesten.SelectMany(k => k.Schluessel, Tuple.Create).ToList();
         var berichte = new[] {
             Tuple.Create(Bericht.Kastenliste(b, b.Kaesten[0], DateTime.Today), "Kasten-Hauptkasten-"),
             Tuple.Create(Bericht.Gruppenliste(b, b.Gruppen[0], alle, "", DateTime.Today), "Gruppe-Hausverwaltung Nord-"),
