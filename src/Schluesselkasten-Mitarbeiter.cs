@@ -285,5 +285,5 @@ internal sealed class Kopplung : IDisposable {
 	/// After a QR scan the token already proved presence, so the stored code confirms itself.
 	/// </summary>
 	public void ScanSpeichern(Action<string> speichern) { if (Gescannt) Bestaetigen(pin, speichern); }
-	public void Dispose() { lock (sync) fertig = true; Monitor.PulseAll(sync); server.Stop(); }
+	public void Dispose() { lock (sync) { fertig = true; Monitor.PulseAll(sync); } server.Stop(); }
 }
