@@ -21,8 +21,9 @@ public static class Tablet {
 				string qr = a[0] == "scan" ? a[1] : null;
 				string adresse = qr == null ? a[1] : qr.Split('|')[1];
 				string key = Koppeln(IPAddress.Parse(adresse), qr, code => Console.WriteLine(qr == null ? "Code für den PC: " + code + "\nWarte auf die Bestätigung am PC …" : "Gescannt. Der PC bestätigt selbst …"));
-				File.WriteAllText(a.Length > 2 ? a[2] : "Tablet-Schluessel.txt", key);
-				Console.WriteLine("Gekoppelt. Der Schlüssel liegt in " + (a.Length > 2 ? a[2] : "Tablet-Schluessel.txt") + ".");
+				string datei = a.Length > 2 ? a[2] : "Tablet-Schluessel.txt";
+				File.WriteAllText(datei, key);
+				Console.WriteLine("Gekoppelt. Der Schlüssel liegt in " + datei + ".");
 				return 0;
 			}
 			if (a.Length >= 3 && a[0] == "signieren") {
@@ -43,7 +44,7 @@ public static class Tablet {
 	}
 
 	static byte[] Lesen(Stream s, int n) { var b = new byte[n]; int r = 0; while (r < n) { int c = s.Read(b, r, n - r); if (c == 0) throw new EndOfStreamException("Der PC hat die Verbindung beendet."); r += c; } return b; }
-	static byte[] Verbinden(params byte[][] teile) { return teile.SelectMany(t => t).ToArray(); }
+	static byte[] Aneinander(params byte[][] teile) { return teile.SelectMany(t => t).ToArray(); }
 	/// <summary>
 	/// Closing without lingering and without a shutdown before it resets the connection, so no
 	/// TIME_WAIT is left on the PC's port, which Linux would otherwise keep from being listened on
@@ -74,7 +75,7 @@ public static class Tablet {
 			if (teile != null && !Sha(modulus).Take(16).SequenceEqual(Convert.FromBase64String(teile[2]))) throw new CryptographicException("Der PC passt nicht zum QR-Code.");
 			using (var rsa = new RSACryptoServiceProvider()) {
 				rsa.ImportParameters(new RSAParameters { Modulus = modulus, Exponent = new byte[] { 1, 0, 1 } });
-				byte[] blob = teile == null ? key : Verbinden(key, Convert.FromBase64String(teile[3]));
+				byte[] blob = teile == null ? key : Aneinander(key, Convert.FromBase64String(teile[3]));
 				w.Write(rsa.Encrypt(blob, true)); w.Flush();
 			}
 			byte[] p = Mac(key, seed);
@@ -95,14 +96,14 @@ public static class Tablet {
 			var s = new NetworkStream(c);
 			byte[] eigen = new byte[32];
 			using (var r = RandomNumberGenerator.Create()) r.GetBytes(eigen);
-			byte[] seed = Verbinden(Lesen(s, 32), eigen);
+			byte[] seed = Aneinander(Lesen(s, 32), eigen);
 			s.Write(eigen, 0, 32);
-			Func<byte, byte[]> teil = i => Mac(k, Verbinden(seed, new[] { i }));
+			Func<byte, byte[]> teil = i => Mac(k, Aneinander(seed, new[] { i }));
 			using (var aes = Aes.Create()) {
 				aes.Mode = CipherMode.CBC; aes.Padding = PaddingMode.PKCS7; aes.GenerateIV();
 				byte[] block;
-				using (var e = aes.CreateEncryptor(teil(0), aes.IV)) block = Verbinden(aes.IV, e.TransformFinalBlock(anfrage, 0, anfrage.Length));
-				byte[] paket = Verbinden(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(block.Length)), block, Mac(teil(1), block));
+				using (var e = aes.CreateEncryptor(teil(0), aes.IV)) block = Aneinander(aes.IV, e.TransformFinalBlock(anfrage, 0, anfrage.Length));
+				byte[] paket = Aneinander(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(block.Length)), block, Mac(teil(1), block));
 				s.Write(paket, 0, paket.Length);
 				int n = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(Lesen(s, 4), 0));
 				byte[] antwort = Lesen(s, n);
@@ -128,7 +129,7 @@ public static class Tablet {
 	/// Sends the ink for the fetched protocol; null when the PC stored it, else the PC's message.
 	/// </summary>
 	public static string Unterschreiben(IPAddress pc, string key, byte[] pdf, byte[] tinte) {
-		byte[] antwort = Anfrage(pc, key, Verbinden(new byte[] { 1 }, Sha(pdf), tinte));
+		byte[] antwort = Anfrage(pc, key, Aneinander(new byte[] { 1 }, Sha(pdf), tinte));
 		if (antwort.Length == 1 && antwort[0] == 2) return null;
 		return antwort[0] == 3 ? Encoding.UTF8.GetString(antwort, 1, antwort.Length - 1) : "Unbekannte Antwort des PCs.";
 	}
