@@ -16,9 +16,9 @@ static class Daten {
 
     // Eine Kopie des Beispielordners, da Buchungen hineinschreiben.
     public static string Kopie() {
-        string ziel = Path.Combine(Path.GetTempPath(), "Schluesselraum-Test", Guid.NewGuid().ToString("N"));
-        foreach (var datei in Directory.GetFiles(Beispiel, "*", SearchOption.AllDirectories)) {
-            string neu = Path.Combine(ziel, datei.Substring(Beispiel.Length + 1));
+        string quelle = Beispiel, ziel = Path.Combine(Path.GetTempPath(), "Schluesselraum-Test", Guid.NewGuid().ToString("N"));
+        foreach (var datei in Directory.GetFiles(quelle, "*", SearchOption.AllDirectories)) {
+            string neu = Path.Combine(ziel, datei.Substring(quelle.Length + 1));
             Directory.CreateDirectory(Path.GetDirectoryName(neu));
             File.Copy(datei, neu);
         }
