@@ -4,14 +4,11 @@ using System.Globalization;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Windows.Forms;
-using System.Xml.Serialization;
 
 /// <summary>
 /// Main window. It shows one of three views in the same panel: a key box plan, the list of loaned

@@ -1,13 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing.Imaging;
-using System.Drawing.Printing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Security.Principal;
-using System.Windows.Forms;
-using System.Xml.Serialization;
 
 public static class Benutzer {
   public static string Name { get; private set; }

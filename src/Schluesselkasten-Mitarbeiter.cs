@@ -1,16 +1,13 @@
 using System;
 using System.Drawing;
-using System.Drawing.Printing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
-using System.Windows.Forms;
 
 [assembly: AssemblyVersion("1.0.0.0")]
 
