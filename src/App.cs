@@ -768,7 +768,7 @@ class App : Fenster {
                 // The current store is captured in a local variable, so the filing callback uses
                 // the store that was active when the transfer started.
                 dienst = new TabletDienst(IPAddress.Parse(v[0]), v[1], bericht.Inhalt(), pdf => speicher.Ablegen(k.Name, s, bericht.Dateiname, pdf, gruppe));
-                Action status = () => info.Text = "Tablet · " + v[0] + "   |   TCP " + 47831 + "\n" + dienst.Meldung;
+                Action status = () => info.Text = "Tablet · " + v[0] + "   |   TCP " + TabletDienst.Port + "\n" + dienst.Meldung;
                 status(); auffrischung.Tick += (o, e) => status(); auffrischung.Start();
                 // While no filing is confirmed, closing the window asks for confirmation. The
                 // booking itself is already saved either way.

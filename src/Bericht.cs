@@ -61,7 +61,7 @@ public sealed class Bericht {
 		}
 	}
 	/// <summary>
-	/// Rand is the margin on each side, so 68 (2 × Rand) is the content width everywhere. The
+	/// Rand is the margin on each side, so breite - 2 × Rand is the content width everywhere. The
 	/// column widths must add up to exactly that: 527 in portrait, 774 in landscape.
 	/// </summary>
 	const int Rand = 34, Zeile = 14; readonly string titel; readonly string[] kopf; readonly int[] spalten;
@@ -73,7 +73,7 @@ public sealed class Bericht {
 	public int Seitenzahl { get { Layout(); return seiten.Count; } }
 	Bericht(string name, bool quer, string[] felder, int[] mass) {
 		titel = name; breite = quer ? 842 : 595; hoehe = quer ? 595 : 842; kopf = felder; spalten = mass;
-		if (mass.Sum() != breite - 68) throw new ArgumentException("Spaltenbreite");
+		if (mass.Sum() != breite - 2 * Rand) throw new ArgumentException("Spaltenbreite");
 	}
 	public static Bericht Uebergabe(Kasten k, Schluessel s) {
 		bool r = !s.Unterwegs();
@@ -179,7 +179,7 @@ public sealed class Bericht {
 	}
 	void Seite() { seiten.Add(new List<Element>()); Box(Rand, 28, 24, 3, Akzent); Text(66, 23, "SCHLÜSSELRAUM", Akzent, 9, true); Text(breite - Rand - 143, 23, "Erstellt am " + stand, Grau, 9); Text(Rand, 45, titel, Tinte, 20, true); y = 80; }
 	void Kopf() {
-		Box(Rand, y, breite - 68, 26, Tinte); int x = Rand;
+		Box(Rand, y, breite - 2 * Rand, 26, Tinte); int x = Rand;
 		for (int i = 0; i < kopf.Length; i++) { Text(x + 7, y + 7, kopf[i], Color.White, 9, true); x += spalten[i]; }
 		y += 26;
 	}
@@ -188,7 +188,7 @@ public sealed class Bericht {
 		// Zeichnen, printing or saving are not shown. The bottom 57 points hold the footer.
 		if (seiten.Count > 0) return; Seite(); int ende = hoehe - 57;
 		foreach (var wert in info) {
-			foreach (var z in Umbruch(wert, breite - 68 - 4)) { if (y + Zeile > ende) Seite(); Text(Rand, y, z, Tinte); y += Zeile; } y += 3;
+			foreach (var z in Umbruch(wert, breite - 2 * Rand - 4)) { if (y + Zeile > ende) Seite(); Text(Rand, y, z, Tinte); y += Zeile; } y += 3;
 		}
 		// A new page starts unless at least 60 points remain for the table head and a first row.
 		y += 9; if (y + 60 > ende) Seite(); Kopf();
@@ -210,10 +210,10 @@ public sealed class Bericht {
 				int n = Math.Min(fit, rows - z); int high = n * Zeile + 12;
 				// nummer counts records, not fragments, so both parts of a split record keep the
 				// same stripe colour.
-				Box(Rand, y, breite - 68, high, eintrag.Farbe ?? (nummer % 2 == 0 ? Color.FromArgb(237, 245, 245) : Color.White));
+				Box(Rand, y, breite - 2 * Rand, high, eintrag.Farbe ?? (nummer % 2 == 0 ? Color.FromArgb(237, 245, 245) : Color.White));
 				int x = Rand;
 				for (int j = 0; j < c.Length; j++) { for (int i = 0; i < n && z + i < c[j].Count; i++) Text(x + 7, y + 6 + i * Zeile, c[j][z + i], Tinte); x += spalten[j]; }
-				y += high; Box(Rand, y - 1, breite - 68, 1, Color.FromArgb(211, 222, 227)); z += n;
+				y += high; Box(Rand, y - 1, breite - 2 * Rand, 1, Color.FromArgb(211, 222, 227)); z += n;
 			}
 			nummer++;
 		}
@@ -226,7 +226,7 @@ public sealed class Bericht {
 			Box(Rand, 675, 148, 1, Grau); Box(211, 675, 350, 1, Grau); Text(Rand, 684, "Datum", Grau); Text(211, 684, rueckgabe ? "Unterschrift der zurückgebenden Person" : "Unterschrift des Empfängers", Grau);
 		}
 		// The footer is added only after all pages exist, so "Seite x von n" knows the total.
-		for (int p = 0; p < seiten.Count; p++) { var s = seiten[p]; s.Add(new Element { X = Rand, Y = hoehe - 43, B = breite - 68, H = 1, Farbe = Akzent }); s.Add(new Element { X = Rand, Y = hoehe - Rand, Text = "Schlüsselverwaltung   ·   " + titel + kontext, Farbe = Grau, Groesse = 9 }); s.Add(new Element { X = breite - Rand - 80, Y = hoehe - Rand, Text = "Seite " + (p + 1) + " von " + seiten.Count, Farbe = Grau, Groesse = 9 }); }
+		for (int p = 0; p < seiten.Count; p++) { var s = seiten[p]; s.Add(new Element { X = Rand, Y = hoehe - 43, B = breite - 2 * Rand, H = 1, Farbe = Akzent }); s.Add(new Element { X = Rand, Y = hoehe - Rand, Text = "Schlüsselverwaltung   ·   " + titel + kontext, Farbe = Grau, Groesse = 9 }); s.Add(new Element { X = breite - Rand - 80, Y = hoehe - Rand, Text = "Seite " + (p + 1) + " von " + seiten.Count, Farbe = Grau, Groesse = 9 }); }
 	}
 	public void Zeichnen(Graphics g, int seite, RectangleF ziel) {
 		Layout(); var state = g.Save();

@@ -201,7 +201,7 @@ internal sealed class Kopplung : IDisposable {
 	private bool fertig, ok;
 	private readonly DateTime ende = DateTime.UtcNow.AddMinutes(2);
 	public Kopplung(IPAddress ip) {
-		server = new TcpListener(ip, 47831);
+		server = new TcpListener(ip, TabletDienst.Port);
 		server.ExclusiveAddressUse = true;
 		server.Start();
 		new Thread(Lauf) { IsBackground = true }.Start();
