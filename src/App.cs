@@ -386,7 +386,7 @@ class App : Fenster {
         string[] felder = { "Nummer", "Person", "Seit", "Tage", "Bis", "Kasten", "Platz", "Adresse" };
         string[] namen = { "Nummer", "Empfänger", "Ausgeliehen seit", "Tage", "Rückgabe bis", "Kasten", "Haken", "Adresse" };
         int[] breiten = { 72, 100, 139, 58, 115, 114, 103, 110 };
-        for (int i = 0; i < felder.Length; i++) { var spalte = new DataGridViewTextBoxColumn { Name = felder[i], HeaderText = namen[i], MinimumWidth = breiten[i], FillWeight = breiten[i], SortMode = DataGridViewColumnSortMode.Automatic }; grid.Columns.Add(spalte); }
+        for (int i = 0; i < felder.Length; i++) grid.Columns.Add(new DataGridViewTextBoxColumn { Name = felder[i], HeaderText = namen[i], MinimumWidth = breiten[i], FillWeight = breiten[i], SortMode = DataGridViewColumnSortMode.Automatic });
         // Day counts are ints so they sort numerically. Null values are shown as a dash.
         var tage = grid.Columns["Tage"]; tage.ValueType = typeof(int); tage.DefaultCellStyle.NullValue = "–"; tage.DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleCenter; tage.ToolTipText = "Kalendertage seit der Ausgabe. Heute = 0, gestern = 1.";
         grid.Columns.Add(new DataGridViewButtonColumn { Name = "Aktion", HeaderText = "", Text = "Rückgabe", UseColumnTextForButtonValue = true, MinimumWidth = 100, FillWeight = 100, FlatStyle = FlatStyle.Flat });
@@ -555,7 +555,6 @@ class App : Fenster {
 
     void SchluesselDialog(Kasten k, Schluessel s, int w, int p) {
         DirektBuchen(k, s);
-        return;
     }
 
     string Gruppennamen(Schluessel s) { return string.Join(", ", daten.Gruppen.Where(g => s.Gruppen.Contains(g.Id)).Select(g => g.Name)); }
@@ -573,7 +572,7 @@ class App : Fenster {
                     string[] dateien = db.Dokumente(aktuell);
                     d.Info(dateien.Length + " Dokumente", 34);
                     foreach (var pfad in dateien) {
-                        string anzeigename = Path.GetFileName(pfad); var b = Knopf(anzeigename, 430, () => DateiOeffnen(pfad)); b.AutoEllipsis = true; b.TextAlign = ContentAlignment.MiddleLeft; d.Inhalt.Controls.Add(b);
+                        var b = Knopf(Path.GetFileName(pfad), 430, () => DateiOeffnen(pfad)); b.AutoEllipsis = true; b.TextAlign = ContentAlignment.MiddleLeft; d.Inhalt.Controls.Add(b);
                     }
                 } catch (Exception ex) { d.Info(ex.Message, 75); }
                 d.ShowDialog(owner); if (!neu) return;

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 
@@ -100,16 +101,16 @@ internal sealed class TabletDienst : IDisposable {
 	public volatile string Meldung = "Warte auf das Tablet. Bitte Schlüsselraum dort geöffnet lassen.";
 	public volatile string Ablage;
 	private byte[] bestaetigt;
-	public static byte[] Zufall(int n) { byte[] b = new byte[n]; using (var r = System.Security.Cryptography.RandomNumberGenerator.Create()) r.GetBytes(b); return b; }
+	public static byte[] Zufall(int n) { byte[] b = new byte[n]; using (var r = RandomNumberGenerator.Create()) r.GetBytes(b); return b; }
 	public TabletDienst(IPAddress ip, string code, byte[] dokument, Func<byte[], string> save) {
 		key = Encoding.ASCII.GetBytes(code); pdf = dokument; speichern = save;
-		using (System.Security.Cryptography.SHA256 sha = System.Security.Cryptography.SHA256.Create()) id = sha.ComputeHash(pdf);
+		using (SHA256 sha = SHA256.Create()) id = sha.ComputeHash(pdf);
 		listener = new TcpListener(ip, Port);
 		listener.ExclusiveAddressUse = true;
 		listener.Start(4);
 		new Thread(Lauf) { IsBackground = true }.Start();
 	}
-	private static byte[] Mac(byte[] k, byte[] data) { using (var h = new System.Security.Cryptography.HMACSHA256(k)) return h.ComputeHash(data); }
+	private static byte[] Mac(byte[] k, byte[] data) { using (var h = new HMACSHA256(k)) return h.ComputeHash(data); }
 	private static byte[] Read(Stream s, int n) { var b = new byte[n]; int r = 0; while (r < n) { int c = s.Read(b, r, n - r); if (c == 0) throw new EndOfStreamException(); r += c; } return b; }
 	private static void Write(Stream s, byte[] b) { s.Write(b, 0, b.Length); }
 	private static byte[] Join(params byte[][] parts) { using (var m = new MemoryStream()) { foreach (byte[] p in parts) Write(m, p); return m.ToArray(); } }
@@ -122,7 +123,7 @@ internal sealed class TabletDienst : IDisposable {
 					using (NetworkStream s = c.GetStream()) Austausch(s);
 				}
 			} catch (Exception ex) {
-				if (!stop && ex is System.Security.Cryptography.CryptographicException && Ablage == null) Meldung = "Verbindung abgelehnt. Bitte Kopplungscode prüfen.";
+				if (!stop && ex is CryptographicException && Ablage == null) Meldung = "Verbindung abgelehnt. Bitte Kopplungscode prüfen.";
 			}
 		}
 	}
@@ -134,7 +135,7 @@ internal sealed class TabletDienst : IDisposable {
 		// MACs the reply. Both peers' random seeds are mixed in, so a recorded exchange does not
 		// verify in a later session.
 		Func<byte,byte[]> key = delegate(byte i) { return Mac(this.key, Join(seed, new byte[] { i })); };
-		int n = System.Net.IPAddress.NetworkToHostOrder(BitConverter.ToInt32(Read(s, 4), 0));
+		int n = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(Read(s, 4), 0));
 		// The block is a 16-byte IV plus at least one cipher block. A bad length closes the
 		// connection without any reply.
 		if (n < 32 || n > 263000 || n % 16 != 0) return;
@@ -143,10 +144,10 @@ internal sealed class TabletDienst : IDisposable {
 		// Accumulates every byte difference so the time taken does not depend on where a mismatch
 		// is.
 		for (int i = 0; i < 32; i++) diff |= mac[i] ^ exp[i];
-		if (diff != 0) throw new System.Security.Cryptography.CryptographicException();
-		using (var aes = System.Security.Cryptography.Aes.Create()) {
-			aes.Mode = System.Security.Cryptography.CipherMode.CBC;
-			aes.Padding = System.Security.Cryptography.PaddingMode.PKCS7;
+		if (diff != 0) throw new CryptographicException();
+		using (var aes = Aes.Create()) {
+			aes.Mode = CipherMode.CBC;
+			aes.Padding = PaddingMode.PKCS7;
 			byte[] request;
 			// The first 16 received bytes are the IV, and the ciphertext follows them.
 			using (var d = aes.CreateDecryptor(key(0), iv.Take(16).ToArray())) request = d.TransformFinalBlock(iv, 16, n - 16);
@@ -181,7 +182,7 @@ internal sealed class TabletDienst : IDisposable {
 			// Every reply gets a fresh random IV.
 			aes.GenerateIV();
 			using (var e = aes.CreateEncryptor(key(2), aes.IV)) iv = Join(aes.IV, e.TransformFinalBlock(plain, 0, plain.Length));
-			Write(s, BitConverter.GetBytes(System.Net.IPAddress.HostToNetworkOrder(iv.Length)));
+			Write(s, BitConverter.GetBytes(IPAddress.HostToNetworkOrder(iv.Length)));
 			Write(s, iv);
 			Write(s, Mac(key(3), iv));
 		}
@@ -219,12 +220,12 @@ internal sealed class Kopplung : IDisposable {
 	}
 	private void Lauf() {
 		try {
-			using (System.Security.Cryptography.RSACryptoServiceProvider rsa = new System.Security.Cryptography.RSACryptoServiceProvider(2048)) {
+			using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(2048)) {
 				rsa.PersistKeyInCsp = false;
 				byte[] dauer = rsa.ExportParameters(false).Modulus;
 				// The QR carries the address, the first 16 bytes of SHA-256 over the RSA modulus
 				// and the one-time token. With these the tablet can check the modulus it receives.
-				using (System.Security.Cryptography.SHA256 sha = System.Security.Cryptography.SHA256.Create()) QR = "SK2|" + ((IPEndPoint)server.LocalEndpoint).Address + "|" + Convert.ToBase64String(sha.ComputeHash(dauer), 0, 16) + "|" + Convert.ToBase64String(token);
+				using (SHA256 sha = SHA256.Create()) QR = "SK2|" + ((IPEndPoint)server.LocalEndpoint).Address + "|" + Convert.ToBase64String(sha.ComputeHash(dauer), 0, 16) + "|" + Convert.ToBase64String(token);
 				while (DateTime.UtcNow < ende) {
 					lock (sync) if (fertig) return;
 					if (!server.Pending()) { Thread.Sleep(100); continue; }
@@ -245,9 +246,9 @@ internal sealed class Kopplung : IDisposable {
 								if (blob.Length != 32 && blob.Length != 48) continue;
 								byte[] key = new byte[32]; Array.Copy(blob, key, 32);
 								// The tablet sent SHA-256 of the key before seeing the seed.
-								using (System.Security.Cryptography.SHA256 sha = System.Security.Cryptography.SHA256.Create()) if (!Equal(pc, sha.ComputeHash(key))) continue;
+								using (SHA256 sha = SHA256.Create()) if (!Equal(pc, sha.ComputeHash(key))) continue;
 								if (blob.Length == 48) { byte[] t = new byte[16]; Array.Copy(blob, 32, t, 0, 16); if (!Equal(t, token)) continue; }
-								using (System.Security.Cryptography.HMACSHA256 h = new System.Security.Cryptography.HMACSHA256(key)) {
+								using (HMACSHA256 h = new HMACSHA256(key)) {
 									byte[] p = h.ComputeHash(seed);
 									lock (sync) {
 										if (fertig) return;
@@ -271,7 +272,7 @@ internal sealed class Kopplung : IDisposable {
 								}
 							}
 						}
-					} catch (IOException) { if (fertig) return; } catch (System.Security.Cryptography.CryptographicException) { }
+					} catch (IOException) { if (fertig) return; } catch (CryptographicException) { }
 				}
 				Status = "Zeit abgelaufen. Bitte neu starten.";
 			}
