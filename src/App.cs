@@ -108,10 +108,10 @@ class App : Fenster {
         suche.TextChanged += (o, e) => Zeigen();
 
         Shown += (o, e) => {
-            bool namensFehler = false;
+            bool geladen = false;
             // When Benutzer.Laden returns false, or throws, the welcome dialog asks for a name.
-            try { namensFehler = Benutzer.Laden(profil); } catch (Exception ex) { Fenster.Fehler(ex); }
-            if (!namensFehler) Profil(true);
+            try { geladen = Benutzer.Laden(profil); } catch (Exception ex) { Fenster.Fehler(ex); }
+            if (!geladen) Profil(true);
             ProfilAnzeige();
             // On first start there is no saved folder, so the folder picker opens right away.
             try { if (File.Exists(config)) Verbinden(File.ReadAllText(config), false); else Ordner(); } catch (Exception ex) { Fenster.Fehler(ex); }
@@ -246,7 +246,7 @@ class App : Fenster {
         }
         var kast = daten.Kaesten[index];
         titel.Text = kast.Name;
-        int zugewiesen = kast.Schluessel.Count(s => s.Unterwegs());
+        int ausgegeben = kast.Schluessel.Count(s => s.Unterwegs());
         // Capacity is the sum of the per-hook limits over hooks 1..Haken of every surface, minus
         // the keys assigned to the box. Example: 2 surfaces with 10 hooks, limit 2 each, and 31
         // keys give 40 - 31 = 9.
@@ -254,8 +254,8 @@ class App : Fenster {
         zahlen.Visible = false;
         statistik.Visible = true;
         BerichtKnopfe(statistik, this, () => Bericht.Kastenliste(daten, kast, anzeigeTag), true);
-        Kennzahl(kast.Schluessel.Count - zugewiesen + " im Kasten", Color.FromArgb(207, 239, 229), Gruen);
-        Kennzahl("↗ " + zugewiesen + " ausgegeben", Warnfarben.Hintergrund(Warnung.Normal), Blau);
+        Kennzahl(kast.Schluessel.Count - ausgegeben + " im Kasten", Color.FromArgb(207, 239, 229), Gruen);
+        Kennzahl("↗ " + ausgegeben + " ausgegeben", Warnfarben.Hintergrund(Warnung.Normal), Blau);
         Kennzahl(freiePlaetze + " freie Plätze", Color.FromArgb(222, 231, 238), Blau);
         // "Einpassen" sets zoom back to 0, which means fit to the current width.
         menue.Controls.Add(Knopf("−", 44, () => Zoom(-.2f))); menue.Controls.Add(Knopf("+", 44, () => Zoom(.2f))); menue.Controls.Add(Knopf("Einpassen", 100, () => { zoom = 0; Anpassen(); }));

@@ -128,18 +128,18 @@ internal sealed class TabletDienst : IDisposable {
 		}
 	}
 	private void Austausch(Stream s) {
-		byte[] seeds = Zufall(32);
-		Write(s, seeds);
-		byte[] seed = Join(seeds, Read(s, 32));
+		byte[] eigen = Zufall(32);
+		Write(s, eigen);
+		byte[] seed = Join(eigen, Read(s, 32));
 		// Sub-key per purpose byte: 0 decrypts the request, 1 MACs it, 2 encrypts the reply, 3
 		// MACs the reply. Both peers' random seeds are mixed in, so a recorded exchange does not
 		// verify in a later session.
-		Func<byte,byte[]> key = delegate(byte i) { return Mac(this.key, Join(seed, new byte[] { i })); };
+		Func<byte,byte[]> teil = delegate(byte i) { return Mac(key, Join(seed, new byte[] { i })); };
 		int n = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(Read(s, 4), 0));
 		// The block is a 16-byte IV plus at least one cipher block. A bad length closes the
 		// connection without any reply.
 		if (n < 32 || n > 263000 || n % 16 != 0) return;
-		byte[] iv = Read(s, n), mac = Read(s, 32), exp = Mac(key(1), iv);
+		byte[] block = Read(s, n), mac = Read(s, 32), exp = Mac(teil(1), block);
 		int diff = 0;
 		// Accumulates every byte difference so the time taken does not depend on where a mismatch
 		// is.
@@ -150,11 +150,11 @@ internal sealed class TabletDienst : IDisposable {
 			aes.Padding = PaddingMode.PKCS7;
 			byte[] request;
 			// The first 16 received bytes are the IV, and the ciphertext follows them.
-			using (var d = aes.CreateDecryptor(key(0), iv.Take(16).ToArray())) request = d.TransformFinalBlock(iv, 16, n - 16);
+			using (var d = aes.CreateDecryptor(teil(0), block.Take(16).ToArray())) request = d.TransformFinalBlock(block, 16, n - 16);
 			byte[] plain;
-			bool l = false;
+			bool gesperrt = false;
 			try {
-				Monitor.Enter(sync, ref l);
+				Monitor.Enter(sync, ref gesperrt);
 				// After Dispose no reply is sent.
 				if (stop) return;
 				// Request {0} fetches the document as 1 + SHA-256 + PDF. Once something has been
@@ -178,13 +178,13 @@ internal sealed class TabletDienst : IDisposable {
 			} catch (Exception ex) {
 				if (Ablage == null) Meldung = "Ablage nicht bestätigt. " + ex.Message;
 				plain = Join(new byte[] { 3 }, Encoding.UTF8.GetBytes(ex.Message));
-			} finally { if (l) Monitor.Exit(sync); }
+			} finally { if (gesperrt) Monitor.Exit(sync); }
 			// Every reply gets a fresh random IV.
 			aes.GenerateIV();
-			using (var e = aes.CreateEncryptor(key(2), aes.IV)) iv = Join(aes.IV, e.TransformFinalBlock(plain, 0, plain.Length));
-			Write(s, BitConverter.GetBytes(IPAddress.HostToNetworkOrder(iv.Length)));
-			Write(s, iv);
-			Write(s, Mac(key(3), iv));
+			using (var e = aes.CreateEncryptor(teil(2), aes.IV)) block = Join(aes.IV, e.TransformFinalBlock(plain, 0, plain.Length));
+			Write(s, BitConverter.GetBytes(IPAddress.HostToNetworkOrder(block.Length)));
+			Write(s, block);
+			Write(s, Mac(teil(3), block));
 		}
 	}
 	public void Dispose() { lock (sync) stop = true; listener.Stop(); }
@@ -222,10 +222,10 @@ internal sealed class Kopplung : IDisposable {
 		try {
 			using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(2048)) {
 				rsa.PersistKeyInCsp = false;
-				byte[] dauer = rsa.ExportParameters(false).Modulus;
+				byte[] modulus = rsa.ExportParameters(false).Modulus;
 				// The QR carries the address, the first 16 bytes of SHA-256 over the RSA modulus
 				// and the one-time token. With these the tablet can check the modulus it receives.
-				using (SHA256 sha = SHA256.Create()) QR = "SK2|" + ((IPEndPoint)server.LocalEndpoint).Address + "|" + Convert.ToBase64String(sha.ComputeHash(dauer), 0, 16) + "|" + Convert.ToBase64String(token);
+				using (SHA256 sha = SHA256.Create()) QR = "SK2|" + ((IPEndPoint)server.LocalEndpoint).Address + "|" + Convert.ToBase64String(sha.ComputeHash(modulus), 0, 16) + "|" + Convert.ToBase64String(token);
 				while (DateTime.UtcNow < ende) {
 					lock (sync) if (fertig) return;
 					if (!server.Pending()) { Thread.Sleep(100); continue; }
@@ -237,8 +237,8 @@ internal sealed class Kopplung : IDisposable {
 								// Any wrong magic value drops the connection, and listening
 								// continues.
 								if (r.ReadInt32() != 0x32524B53) continue;
-								byte[] pc = r.ReadBytes(32), seed = TabletDienst.Zufall(32);
-								s.Write(dauer, 0, dauer.Length); s.Write(seed, 0, seed.Length);
+								byte[] keyHash = r.ReadBytes(32), seed = TabletDienst.Zufall(32);
+								s.Write(modulus, 0, modulus.Length); s.Write(seed, 0, seed.Length);
 								// The true argument selects OAEP padding.
 								byte[] blob = rsa.Decrypt(r.ReadBytes(256), true);
 								// The 32 bytes are the tablet key. When 48 arrive, the extra 16
@@ -246,7 +246,7 @@ internal sealed class Kopplung : IDisposable {
 								if (blob.Length != 32 && blob.Length != 48) continue;
 								byte[] key = new byte[32]; Array.Copy(blob, key, 32);
 								// The tablet sent SHA-256 of the key before seeing the seed.
-								using (SHA256 sha = SHA256.Create()) if (!Equal(pc, sha.ComputeHash(key))) continue;
+								using (SHA256 sha = SHA256.Create()) if (!Equal(keyHash, sha.ComputeHash(key))) continue;
 								if (blob.Length == 48) { byte[] t = new byte[16]; Array.Copy(blob, 32, t, 0, 16); if (!Equal(t, token)) continue; }
 								using (HMACSHA256 h = new HMACSHA256(key)) {
 									byte[] p = h.ComputeHash(seed);

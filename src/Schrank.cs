@@ -245,7 +245,7 @@ public sealed class Schrank : Control
                 g.TranslateTransform(-4, 55);
                 g.RotateTransform(18 + i * 19);
                 using (var dick = new Pen(C(0x665233), 9)) g.DrawEllipse(dick, -6, -6, 12, 12);
-                using (var rot = new Pen(C(0xE6B861), 6)) g.DrawEllipse(rot, -6, -6, 12, 12);
+                using (var gold = new Pen(C(0xE6B861), 6)) g.DrawEllipse(gold, -6, -6, 12, 12);
                 Linie(g, C(0x86602C), 8, 0, 10, 0, 42);
                 Linie(g, C(0xF0C777), 5, -1, 10, -1, 41);
                 foreach (int y in new[] { 31, 39 }) Linie(g, C(0xBB8736), 5, 0, y, 6, y);

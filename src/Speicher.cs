@@ -200,13 +200,13 @@ public class Speicher
         // The key must belong to the chosen group, or have no groups when none is chosen.
         if (g == null ? s.Gruppen.Count != 0 : !s.Gruppen.Contains(g.Id))
             throw new IOException("Gruppenzuordnung bitte neu laden.");
-        string prueffrei;
+        string pruefkode;
         // The "\0" separator keeps cabinet "ab" with key "c" apart from "a" with "bc"; 5 hash
         // bytes give 10 hex characters.
         using (SHA256 hash = SHA256.Create())
-            prueffrei = BitConverter.ToString(hash.ComputeHash(Encoding.UTF8.GetBytes(kasten + "\0" + s.Nummer)), 0, 5).Replace("-", "");
+            pruefkode = BitConverter.ToString(hash.ComputeHash(Encoding.UTF8.GetBytes(kasten + "\0" + s.Nummer)), 0, 5).Replace("-", "");
         // Kurz can make two long names equal; the hash part keeps their folders apart.
-        return "Schliessplaene/" + (g == null ? "Ohne_Gruppe" : g.Ablage()) + "/Schluessel/Key_" + Kurz(s.Nummer) + "_" + Kurz(kasten) + "_" + prueffrei;
+        return "Schliessplaene/" + (g == null ? "Ohne_Gruppe" : g.Ablage()) + "/Schluessel/Key_" + Kurz(s.Nummer) + "_" + Kurz(kasten) + "_" + pruefkode;
     }
 
     public string Zielordner(string kasten, Schluessel s, string gruppe)
