@@ -80,14 +80,14 @@ internal static class TabletQr {
 			up = !up;
 		}
 		// The 33 modules plus 4 quiet-zone modules on each side make 41 × 6 px = 246 px.
-		Bitmap b0 = new Bitmap(246, 246);
-		using (Graphics g = Graphics.FromImage(b0)) {
+		Bitmap bild = new Bitmap(246, 246);
+		using (Graphics g = Graphics.FromImage(bild)) {
 			g.Clear(Color.White);
 			for (int x = 0; x < 33; x++)
 				for (int y = 0; y < 33; y++)
 					if (m[x, y] == true) g.FillRectangle(Brushes.Black, (x + 4) * 6, (y + 4) * 6, 6, 6);
 		}
-		return b0;
+		return bild;
 	}
 }
 
